@@ -499,7 +499,7 @@ namespace CosmixSetup
         // A finished install or update leaves any update waiting in the update folder
         // stale, so it is removed - all but this running setup's own file, if it is there.
         //
-        private void ClearUpdate()
+        public void ClearUpdate()
         {
             if (!Directory.Exists(UpdateDir)) return;
 

@@ -55,6 +55,7 @@ namespace CosmixSetup
                 have = 0;
             }
 
+            progress(have);
             if (have < asset.Size)
             {
                 using (HttpResponseMessage response = await Send(new Uri(new Uri(Release.Server), asset.Url).AbsoluteUri, have, cancel).ConfigureAwait(false))
@@ -65,7 +66,6 @@ namespace CosmixSetup
                     using (FileStream output = new FileStream(part, have > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write))
                     {
                         byte[] buffer = new byte[81920];
-                        progress(have);
                         int read;
                         while ((read = await input.ReadAsync(buffer, 0, buffer.Length, cancel).ConfigureAwait(false)) > 0)
                         {

@@ -83,7 +83,8 @@ namespace CosmixSetup
                     key.DeleteValue("Cosmix");
         }
 
-        private static bool Into(string path, string dir)
+        // A path inside "dir", not just one whose name starts the same.
+        public static bool Into(string path, string dir)
         {
             return path.StartsWith(Normalize(dir) + "\\", StringComparison.OrdinalIgnoreCase);
         }

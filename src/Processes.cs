@@ -14,7 +14,6 @@ namespace CosmixSetup
         //
         public static List<Process> Running(string dir)
         {
-            string prefix = Installation.Normalize(dir) + "\\";
             int self = Process.GetCurrentProcess().Id;
             List<Process> running = new List<Process>();
             foreach (Process process in Process.GetProcesses())
@@ -22,7 +21,7 @@ namespace CosmixSetup
                 try
                 {
                     if (process.Id != self
-                        && process.MainModule.FileName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                        && Installation.Into(process.MainModule.FileName, dir))
                         running.Add(process);
                 }
                 catch (Exception err) when (err is System.ComponentModel.Win32Exception

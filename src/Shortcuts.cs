@@ -39,7 +39,7 @@ namespace CosmixSetup
             ((IPersistFile)shell).Load(link, 0);
             StringBuilder target = new StringBuilder(260);
             shell.GetPath(target, target.Capacity, IntPtr.Zero, 0);
-            return target.ToString().StartsWith(Installation.Normalize(dir) + "\\", StringComparison.OrdinalIgnoreCase);
+            return Installation.Into(target.ToString(), dir);
         }
 
         // A shortcut to another copy of Cosmix stays.

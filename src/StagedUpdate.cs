@@ -55,7 +55,7 @@ namespace CosmixSetup
         {
             string updateDir = new Engine(dir).UpdateDir;
             Process self = Process.GetCurrentProcess();
-            if (!Path.GetFullPath(self.MainModule.FileName).StartsWith(updateDir + "\\", System.StringComparison.OrdinalIgnoreCase))
+            if (!Installation.Into(Path.GetFullPath(self.MainModule.FileName), updateDir))
                 return;
 
             string script = string.Format(

@@ -107,22 +107,13 @@ namespace CosmixSetup.Tests
         // Cancelled while the download waits to retry, as the window's Cancel does it.
         private async Task CancelInstall(Engine engine)
         {
-            Release.Server = "http://127.0.0.1:" + FreePort() + "/";
+            Release.Server = "http://127.0.0.1:" + Releases.FreePort() + "/";
             CancellationTokenSource cancel = new CancellationTokenSource();
             engine.OnReport = report => { if (report.Notice != null) cancel.Cancel(); };
             Plan plan = engine.MakePlan(manifest, null, false, cancel.Token);
             await Assert.ThrowsAnyAsync<OperationCanceledException>(
                 () => engine.Run(Job.Install, plan, new Choices(), cancel.Token));
             engine.Discard();
-        }
-
-        private static int FreePort()
-        {
-            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
 
         [Fact]

@@ -47,12 +47,19 @@ namespace CosmixSetup.Tests
         // Starts the stand-in on a free port and points the setup at it.
         public string Serve()
         {
+            int port = FreePort();
+            server = new DownloadServer.Server(Folders, port);
+            return Release.Server = "http://127.0.0.1:" + port + "/";
+        }
+
+        // A port on this machine that nothing listens on.
+        public static int FreePort()
+        {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            server = new DownloadServer.Server(Folders, port);
-            return Release.Server = "http://127.0.0.1:" + port + "/";
+            return port;
         }
 
         // A folder for the setup to work in, not yet made.

@@ -24,13 +24,13 @@ namespace CosmixSetup
             App.args = args;
             Release.Server = ArgAfter(args, "--server") ?? Release.Server;
 
-            instance = new Mutex(true, "Cosmix Setup", out bool first);
+            Mutex mutex = new Mutex(true, "Cosmix Setup", out bool first);
             if (!first)
             {
-                instance.Dispose();
-                instance = null;
+                mutex.Dispose();
                 return 1; // another copy is already at work
             }
+            instance = mutex;
 
             try
             {

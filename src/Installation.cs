@@ -42,11 +42,15 @@ namespace CosmixSetup
         // The folder the uninstall entry names, while Cosmix is still in it.
         public static string Find()
         {
+            string dir = Registered();
+            return dir != null && KindOf(dir) == Kind.Cosmix ? Normalize(dir) : null;
+        }
+
+        // The folder the uninstall entry names, or null when there is none.
+        private static string Registered()
+        {
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(UninstallKey))
-            {
-                string dir = key?.GetValue("InstallLocation") as string;
-                return dir != null && KindOf(dir) == Kind.Cosmix ? Normalize(dir) : null;
-            }
+                return key?.GetValue("InstallLocation") as string;
         }
 
         // A Cosmix copied in by hand has no state file; its exe still says what it is.
@@ -151,9 +155,7 @@ namespace CosmixSetup
         // Only while the entry still names this folder.
         public static void Unregister(string dir)
         {
-            string named;
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(UninstallKey))
-                named = key?.GetValue("InstallLocation") as string;
+            string named = Registered();
             if (named != null && string.Equals(Normalize(named), Normalize(dir), StringComparison.OrdinalIgnoreCase))
                 Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
         }

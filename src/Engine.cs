@@ -379,8 +379,10 @@ namespace CosmixSetup
                     // Moved out only once the new files are in place, so a failed update
                     // can put everything back as it was.
                     //
+                    // A leftover MoveIn already set aside as a dropped file is no longer here.
                     foreach (string leftover in leftovers)
-                        moves.Move(Path.Combine(Dir, leftover), Path.Combine(Backup, leftover));
+                        if (File.Exists(Path.Combine(Dir, leftover)))
+                            moves.Move(Path.Combine(Dir, leftover), Path.Combine(Backup, leftover));
 
                     // Read again here rather than reused from planning, so any parts Add leaves
                     // alone keep their entries.

@@ -30,10 +30,17 @@ namespace CosmixSetup
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Cosmix"); }
         }
 
-        // Missing or empty is free to use; a state file or Cosmix.exe makes it Cosmix's.
+        //
+        // Missing or empty is free to use; a state file or Cosmix.exe makes it Cosmix's. Setup's
+        // own working files (a stopped download, the uninstall copy) don't count as anything.
+        //
         public static Kind KindOf(string dir)
         {
-            if (!Directory.Exists(dir) || !Directory.EnumerateFileSystemEntries(dir).Any()) return Kind.None;
+            if (!Directory.Exists(dir)
+                || Directory.EnumerateFileSystemEntries(dir).Select(Path.GetFileName).All(name =>
+                    name.StartsWith(".cosmix-", StringComparison.Ordinal)
+                    || name.Equals("Cosmix Setup.exe", StringComparison.OrdinalIgnoreCase)))
+                return Kind.None;
             return File.Exists(Path.Combine(dir, "cosmix-install.json")) || File.Exists(Path.Combine(dir, "Cosmix.exe"))
                 ? Kind.Cosmix
                 : Kind.Other;

@@ -104,6 +104,19 @@ namespace CosmixSetup.Tests
             Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Cosmix"));
         }
 
+        [Fact]
+        public void AFolderHoldingOnlySetupsOwnWorkingFilesIsFreeButNotOneWithTheUsersFiles()
+        {
+            string dir = releases.Dir("stopped");
+            Directory.CreateDirectory(Path.Combine(dir, ".cosmix-downloads"));
+            File.WriteAllText(Path.Combine(dir, ".cosmix-downloads", "core.zip.part"), "half");
+            File.WriteAllText(Path.Combine(dir, "Cosmix Setup.exe"), "setup");
+            Assert.Equal(Installation.Kind.None, Installation.KindOf(dir));
+
+            File.WriteAllText(Path.Combine(dir, "notes.txt"), "mine");
+            Assert.Equal(Installation.Kind.Other, Installation.KindOf(dir));
+        }
+
         // Cancelled while the download waits to retry, as the window's Cancel does it.
         private async Task CancelInstall(Engine engine)
         {

@@ -79,7 +79,10 @@ namespace DownloadServer
                         {
                             byte[] bytes = File.ReadAllBytes(file);
                             string path = file.Substring(files.Length + 1).Replace('\\', '/');
-                            using (Stream entry = archive.CreateEntry(path).Open())
+                            // Stamped with the file's own time, so building again gives the same archive.
+                            ZipArchiveEntry made = archive.CreateEntry(path);
+                            made.LastWriteTime = File.GetLastWriteTime(file);
+                            using (Stream entry = made.Open())
                                 entry.Write(bytes, 0, bytes.Length);
                             entries.Add(new { path, size = bytes.LongLength, sha256 = Sha256(bytes) });
                         }

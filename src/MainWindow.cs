@@ -202,7 +202,7 @@ namespace CosmixSetup
                 SizeText.Foreground = (Brush)FindResource("Warn");
                 RetryManifestButton.Visibility = Visibility.Visible;
             }
-            catch (SetupException problem)
+            catch (Exception problem)
             {
                 ShowError(problem, retry: ShowChoose);
             }
@@ -275,7 +275,7 @@ namespace CosmixSetup
                             Mark.Warn, ("Try again", () => _ = UpdateToLatest()), ("Close", Close),
                             details: caught.ToString());
             }
-            catch (SetupException problem)
+            catch (Exception problem)
             {
                 ShowError(problem, retry: () => _ = UpdateToLatest());
             }
@@ -328,7 +328,7 @@ namespace CosmixSetup
                                 details: caught.ToString());
                     return;
                 }
-                catch (SetupException problem)
+                catch (Exception problem)
                 {
                     ShowError(problem, retry: StartRepair);
                     return;
@@ -482,8 +482,14 @@ namespace CosmixSetup
             return answer.Task;
         }
 
-        private void ShowError(SetupException error, Action retry)
+        private void ShowError(Exception caught, Action retry)
         {
+            // Anything that isn't a SetupException is shown as an unexpected problem, with its
+            // details.
+            var error = caught as SetupException
+                ?? new SetupException("Cosmix Setup ran into a problem.",
+                    "Press Retry. If it happens again, the details say what went wrong.",
+                    caught.ToString());
             ShowMessage(error.Title, error.Hint, Mark.Error,
                         ("Retry", retry),
                         ("Cancel", () =>

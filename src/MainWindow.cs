@@ -79,6 +79,9 @@ namespace CosmixSetup
             {
                 Idle();
                 engine.Discard();
+                // A Cosmix this job closed starts again: here, or with --relaunch as the window
+                // closes.
+                if (!Has("--relaunch")) ReopenIfClosed();
                 // The stage is cleared on failure too; the hint says Cosmix downloads the update
                 // again later.
                 StagedUpdate.Clear(dir);

@@ -370,7 +370,7 @@ namespace CosmixSetup
                 await Task.Run(() => engine.Run(job, plan, choices, token));
 
                 Idle();
-                if (closeWhenIdle) { Close(); return; }
+                if (closeWhenIdle) { ReopenIfClosed(); Close(); return; }
                 await ShowDone(plan);
             }
             catch (OperationCanceledException)
@@ -389,7 +389,7 @@ namespace CosmixSetup
             catch (Exception caught)
             {
                 Idle();
-                if (closeWhenIdle) { engine.Discard(); Close(); return; }
+                if (closeWhenIdle) { engine.Discard(); ReopenIfClosed(); Close(); return; }
 
                 var problem = caught as SetupException
                     ?? new SetupException("Cosmix Setup ran into a problem.",

@@ -598,8 +598,10 @@ namespace CosmixSetup
             }
             catch (OperationCanceledException)
             {
-                // A stopped uninstall returns to the installed screen.
+                // A stopped uninstall returns to the installed screen, or closes the window when
+                // closing stopped it.
                 Idle();
+                if (closeWhenIdle) { Close(); return; }
                 ShowInstalled(upToDate: false);
             }
             catch (Exception caught)

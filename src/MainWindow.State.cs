@@ -104,25 +104,25 @@ namespace CosmixSetup
             // Each await is checked against this, so a late result does not replace a screen the
             // user already moved to.
             int here = screen;
-            var state = InstallState.ReadManifest(installedDir);
-            // With no saved manifest the damage check is skipped and the update check runs.
-            var damaged = state is null
-                ? new System.Collections.Generic.List<Component>()
-                : await Task.Run(() => new Engine(installedDir!).Damaged(state));
-            if (screen != here) return;
-
-            // Damaged files come before updates: the message offers Repair and no update check
-            // runs.
-            if (damaged.Count > 0)
-            {
-                ShowMessage("Some Cosmix files are missing or damaged",
-                            string.Join(", ", damaged.Select(c => c.Name)) + ". Repair downloads them again.",
-                            Mark.Warn, ("Repair", StartRepair), ("Open Cosmix", OpenAndClose), ("Uninstall", ShowUninstall));
-                return;
-            }
-
             try
             {
+                var state = InstallState.ReadManifest(installedDir);
+                // With no saved manifest the damage check is skipped and the update check runs.
+                var damaged = state is null
+                    ? new System.Collections.Generic.List<Component>()
+                    : await Task.Run(() => new Engine(installedDir!).Damaged(state));
+                if (screen != here) return;
+
+                // Damaged files come before updates: the message offers Repair and no update check
+                // runs.
+                if (damaged.Count > 0)
+                {
+                    ShowMessage("Some Cosmix files are missing or damaged",
+                                string.Join(", ", damaged.Select(c => c.Name)) + ". Repair downloads them again.",
+                                Mark.Warn, ("Repair", StartRepair), ("Open Cosmix", OpenAndClose), ("Uninstall", ShowUninstall));
+                    return;
+                }
+
                 var latest = await Download.Latest(CancellationToken.None);
                 if (screen != here) return;
 
@@ -154,7 +154,7 @@ namespace CosmixSetup
                       + string.Join(", ", plan.Fetch.Select(c => c.Name)));
             }
             catch (Exception caught) when (Download.IsTransient(caught) || caught is TaskCanceledException
-                                               || caught is SetupException)
+                                               || caught is SetupException || caught is UnauthorizedAccessException)
             {
                 if (screen == here) Note("Couldn't check for updates right now.", warn: true);
             }

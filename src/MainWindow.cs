@@ -391,14 +391,10 @@ namespace CosmixSetup
                 Idle();
                 if (closeWhenIdle) { engine.Discard(); ReopenIfClosed(); Close(); return; }
 
-                var problem = caught as SetupException
-                    ?? new SetupException("Cosmix Setup ran into a problem.",
-                        "Press Retry. If it happens again, the details say what went wrong.",
-                        caught.ToString());
                 // The job is captured now, so Retry runs the same job even if job changes before
                 // the click.
                 var again = job;
-                ShowError(problem, retry: () => StartJob(again));
+                ShowError(caught, retry: () => StartJob(again));
             }
         }
 

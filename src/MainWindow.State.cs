@@ -106,11 +106,11 @@ namespace CosmixSetup
             int here = screen;
             try
             {
-                var state = InstallState.ReadManifest(installedDir);
+                var saved = InstallState.ReadManifest(installedDir);
                 // With no saved manifest the damage check is skipped and the update check runs.
-                var damaged = state is null
+                var damaged = saved is null
                     ? new System.Collections.Generic.List<Component>()
-                    : await Task.Run(() => new Engine(installedDir!).Damaged(state));
+                    : await Task.Run(() => new Engine(installedDir!).Damaged(saved));
                 if (screen != here) return;
 
                 // Damaged files come before updates: the message offers Repair and no update check

@@ -652,9 +652,9 @@ namespace CosmixSetup
                         await Task.Delay(1000, cancel).ConfigureAwait(false);
                     }
 
-                    Report flip = now();
-                    flip.Notice = "Retrying";
-                    Send(flip);
+                    Report retrying = now();
+                    retrying.Notice = "Retrying";
+                    Send(retrying);
                 }
                 catch (SetupException err) when (!err.Title.StartsWith("Could not", StringComparison.Ordinal))
                 {

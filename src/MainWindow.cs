@@ -189,8 +189,8 @@ namespace CosmixSetup
                     // The lock is released before the newer setup starts, so that setup is not
                     // refused as a second running copy.
                     App.ReleaseLock();
-                    var up = new ProcessStartInfo(next, App.TestArgs()) { UseShellExecute = false };
-                    Process.Start(up)?.Dispose();
+                    var newer = new ProcessStartInfo(next, App.TestArgs()) { UseShellExecute = false };
+                    Process.Start(newer)?.Dispose();
                     Close();
                     return;
                 }
@@ -262,9 +262,9 @@ namespace CosmixSetup
 
                     App.ReleaseLock();
                     // --update is passed on so the newer setup goes straight into the update.
-                    var up = new ProcessStartInfo(next, ("--update " + App.TestArgs()).Trim())
+                    var newer = new ProcessStartInfo(next, ("--update " + App.TestArgs()).Trim())
                         { UseShellExecute = false };
-                    Process.Start(up)?.Dispose();
+                    Process.Start(newer)?.Dispose();
                     Close();
                     return;
                 }

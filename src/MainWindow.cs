@@ -444,10 +444,10 @@ namespace CosmixSetup
             }
             else
             {
-                var fixedFiles = plan.Fetch.Select(c => c.Name).ToList();
+                var fixedParts = plan.Fetch.Select(c => c.Name).ToList();
                 ShowMessage("Cosmix is repaired",
-                    fixedFiles.Count > 0
-                        ? "Downloaded again: " + string.Join(", ", fixedFiles) + ". Your library and settings weren't touched."
+                    fixedParts.Count > 0
+                        ? "Downloaded again: " + string.Join(", ", fixedParts) + ". Your library and settings weren't touched."
                         : "Every file checked out. Its shortcuts and Windows entry were refreshed.",
                     Mark.Ok,
                     ("Open Cosmix", OpenAndClose), ("Close", Close));

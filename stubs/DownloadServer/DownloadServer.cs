@@ -71,14 +71,14 @@ namespace DownloadServer
                 {
                     string[] field = line.Split(',');
                     string id = field[0].Trim();
-                    string files = Path.Combine(folder, id);
+                    string source = Path.Combine(folder, id);
                     List<object> entries = new List<object>();
                     MemoryStream zip = new MemoryStream();
                     using (ZipArchive archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
-                        foreach (string file in Directory.GetFiles(files, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
+                        foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
                         {
                             byte[] bytes = File.ReadAllBytes(file);
-                            string path = file.Substring(files.Length + 1).Replace('\\', '/');
+                            string path = file.Substring(source.Length + 1).Replace('\\', '/');
                             // Stamped with the file's own time, so building again gives the same archive.
                             ZipArchiveEntry made = archive.CreateEntry(path);
                             made.LastWriteTime = File.GetLastWriteTime(file);
